@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -18,6 +21,51 @@ namespace TalnoTor.Tests
             Directory.CreateDirectory(ordner);
             Environment.SetEnvironmentVariable("TALNOTOR_DATEN", ordner);
             return ordner;
+        }
+
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+
+        public static int Ausfuehren(string programm, params string[] argumente)
+        {
+            var start = new ProcessStartInfo(programm, string.Join(" ", argumente.Select(a => "\"" + a + "\"")))
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(start))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        // Eine Stand-in-Signaturkarte (stubs/Signaturkarte/neue-karte), auf die TALNOTOR_KARTE zeigt.
+        public static string NeueKarte(string serie = "", string pin = "")
+        {
+            string ordner = Path.Combine(Path.GetTempPath(), "talnotor-karte-" + Guid.NewGuid().ToString("N"));
+            Assert.Equal(0, Ausfuehren("bash", Path.Combine(Repo, "stubs/Signaturkarte/neue-karte"), ordner, serie, pin));
+            Environment.SetEnvironmentVariable("TALNOTOR_KARTE", ordner);
+            return ordner;
+        }
+
+        // ES256 über header.payload, geprüft von openssl gegen das Zertifikat der Karte.
+        public static bool SignaturGueltig(string jws, string kartenordner)
+        {
+            string ordner = Path.Combine(Path.GetTempPath(), "talnotor-sig-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ordner);
+            int punkt = jws.LastIndexOf('.');
+            File.WriteAllText(Path.Combine(ordner, "daten"), jws.Substring(0, punkt));
+            byte[] rs = Rksv.RksvCodec.B64UrlDecode(jws.Substring(punkt + 1));
+            var der = new List<byte>();
+            for (int i = 0; i < 2 && rs.Length == 64; i++)
+            {
+                var zahl = rs.Skip(32 * i).Take(32).SkipWhile(b => b == 0).ToList();
+                if (zahl.Count == 0 || zahl[0] >= 0x80) zahl.Insert(0, 0);
+                der.Add(2); der.Add((byte)zahl.Count); der.AddRange(zahl);
+            }
+            der.InsertRange(0, new byte[] { 0x30, (byte)der.Count });
+            File.WriteAllBytes(Path.Combine(ordner, "sig"), der.ToArray());
+            Ausfuehren("openssl", "x509", "-inform", "DER", "-in", Path.Combine(kartenordner, "zertifikat.der"), "-pubkey", "-noout", "-out", Path.Combine(ordner, "pub"));
+            return Ausfuehren("openssl", "dgst", "-sha256", "-verify", Path.Combine(ordner, "pub"), "-signature", Path.Combine(ordner, "sig"), Path.Combine(ordner, "daten")) == 0;
         }
 
         // Ein STA-Thread mit Nachrichtenschleife, wie ihn das Programm für seine Fenster hat.
