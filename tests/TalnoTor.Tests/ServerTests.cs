@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using TalnoTor.App;
+using TalnoTor.Karte;
+using TalnoTor.Rksv;
+using Xunit;
+
+namespace TalnoTor.Tests
+{
+    public class ServerTests
+    {
+        // Wie Einrichten: koppeln, abgleichen, Karte melden, Startbeleg erstellen und hochladen.
+        static Belegkette Einrichten(SelvotoServer server, out Kartensignierer karte, out ServerApi api)
+        {
+            Hilfe.NeuerDatenordner();
+            Hilfe.NeueKarte();
+            string cert;
+            using (var k = Signaturkarte.Oeffnen(null)) cert = Convert.ToBase64String(k.Zertifikat());
+            var r = ServerApi.Koppeln(server.Adresse, SelvotoServer.Token, "Test-PC");
+            var data = (Dictionary<string, object>)r["data"];
+            var stand = new Kassenstand { Server = server.Adresse, Geheimnis = (string)r["secret"], KassenId = (string)data["register_id"],
+                AesSchluessel = (string)data["aes_key"], Geraetename = "Test-PC" };
+            stand.Speichern();
+            Assert.Null(new Belegkette(stand).Abgleichen(data));
+            api = new ServerApi(stand.Server, stand.Geheimnis);
+            stand.ZertSerie = (string)api.ZertifikatMelden(cert, false)["cert_serial"];
+            stand.Zertifikat = cert;
+            stand.Speichern();
+            karte = new Kartensignierer(stand.ZertSerie);
+            Assert.Null(karte.PinSetzen("123456"));
+            var kette = new Belegkette(stand);
+            kette.Erstellen("start", null, null, karte, DateTime.Now);
+            Assert.Equal(1, kette.Hochladen(api));
+            return kette;
+        }
+
+        static void AuftragAnlegen(SelvotoServer server, string json)
+        {
+            using (var http = new HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", SelvotoServer.Token);
+                http.PostAsync(server.Adresse + "/api/v1/pos/orders", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            }
+        }
+
+        [Fact]
+        public void Einrichten_koppelt_meldet_die_Karte_und_ein_zweiter_PC_uebernimmt_den_Stand()
+        {
+            using (var server = new SelvotoServer())
+            {
+                Kartensignierer karte; ServerApi api;
+                var kette = Einrichten(server, out karte, out api);
+                var st = api.Stand();
+                Assert.Equal(1, Convert.ToInt64(st["last_sequence"]));
+                Assert.Equal("active", st["status"]);
+                Assert.Equal(kette.Stand.ZertSerie, st["cert_serial"]);
+
+                var data = (Dictionary<string, object>)ServerApi.Koppeln(server.Adresse, SelvotoServer.Token, "Zweiter PC")["data"];
+                var zweiter = new Kassenstand { KassenId = (string)data["register_id"] };
+                Assert.Null(new Belegkette(zweiter).Abgleichen(data));
+                Assert.Equal(1, zweiter.Nummer);
+                Assert.Equal(kette.Stand.LetzterJws, zweiter.LetzterJws);
+            }
+        }
+
+        [Fact]
+        public void Signaturdienst_laedt_hoch_und_signiert_einen_Auftrag()
+        {
+            using (var server = new SelvotoServer())
+            {
+                Kartensignierer karte; ServerApi api;
+                var kette = Einrichten(server, out karte, out api);
+                kette.Erstellen("normal", new long[] { 1000, 0, 0, 0, 0 }, null, karte, DateTime.Now);
+                AuftragAnlegen(server, "{\"type\":\"normal\",\"amounts\":{\"normal\":470,\"reduced1\":230}}");
+                using (var dienst = new Signaturdienst(kette, karte))
+                {
+                    dienst.Starten();
+                    Assert.True(Hilfe.Warten(() => kette.Stand.Nummer == 3 && kette.Stand.Offen.Count == 0));
+                }
+                var st = api.Stand();
+                Assert.Equal(3, Convert.ToInt64(st["last_sequence"]));
+                Assert.Equal(1700, Convert.ToInt64(st["turnover_cents"]));
+                Assert.Empty(api.Auftraege());
+            }
+        }
+
+        [Fact]
+        public void Abgelehnter_Offline_Verkauf_wird_abgetrennt_und_der_Beleg_angenommen()
+        {
+            using (var server = new SelvotoServer())
+            {
+                Kartensignierer karte; ServerApi api;
+                var kette = Einrichten(server, out karte, out api);
+                kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, karte, DateTime.Now, "{\"id\":5,\"total_cents\":100}");
+                kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, karte, DateTime.Now, "{\"id\":5,\"total_cents\":100}");
+                Assert.Equal(2, kette.Hochladen(api));
+                Assert.Empty(kette.Stand.Offen);
+                Assert.Equal(3, Convert.ToInt64(api.Stand()["last_sequence"]));
+                string fehler = File.ReadAllText(Path.Combine(Kassenstand.Ordner, "offline-fehler.txt"));
+                Assert.Contains("Beleg 3: Offline-Verkauf", fehler);
+                Assert.Contains("{\"id\":5,\"total_cents\":100}", fehler);
+            }
+        }
+
+        [Fact]
+        public void Nach_dem_Kartentausch_gibt_das_Dep_zwei_Gruppen()
+        {
+            using (var server = new SelvotoServer())
+            {
+                Kartensignierer karte; ServerApi api;
+                var kette = Einrichten(server, out karte, out api);
+                string alteSerie = kette.Stand.ZertSerie;
+                Hilfe.NeueKarte();
+                string cert;
+                using (var k = Signaturkarte.Oeffnen(null)) cert = Convert.ToBase64String(k.Zertifikat());
+                kette.KarteTauschen((string)api.ZertifikatMelden(cert, true)["cert_serial"], cert);
+                var neu = new Kartensignierer(kette.Stand.ZertSerie);
+                Assert.Null(neu.PinSetzen("123456"));
+                kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, neu, DateTime.Now);
+                kette.Hochladen(api);
+                var dep = api.Dep();
+                Assert.Equal(new[] { alteSerie, kette.Stand.ZertSerie }, Dep.Karten(dep));
+                Assert.Equal(File.ReadAllLines(Kassenstand.DepDatei), Dep.Belege(dep));
+            }
+        }
+
+        [Fact]
+        public void Falsches_Geheimnis_gibt_401()
+        {
+            using (var server = new SelvotoServer())
+            {
+                ServerApi.Koppeln(server.Adresse, SelvotoServer.Token, "Test-PC");
+                Assert.Equal(401, Assert.Throws<ServerFehler>(() => new ServerApi(server.Adresse, "falsch").Stand()).Status);
+                Assert.Equal(401, Assert.Throws<ServerFehler>(() => ServerApi.Koppeln(server.Adresse, "falsch", "Test-PC")).Status);
+            }
+        }
+
+        [Fact]
+        public async Task Updater_lehnt_unsignierte_Version_ab_und_uebergeht_aeltere()
+        {
+            string downloads = Hilfe.NeuerDatenordner();
+            using (var server = new SelvotoServer(downloads))
+            {
+                string info = Path.Combine(downloads, "version.json");
+                File.WriteAllText(info, "{\"version\":\"99.0.0\",\"sha256\":\"00\",\"signatur\":\"AAAA\",\"datei\":\"kasse.zip\"}");
+                await Assert.ThrowsAsync<InvalidDataException>(() => Updater.Suchen(server.Adresse));
+                File.WriteAllText(info, "{\"version\":\"0.0.1\",\"sha256\":\"00\",\"signatur\":\"AAAA\",\"datei\":\"kasse.zip\"}");
+                Assert.Null(await Updater.Suchen(server.Adresse));
+            }
+        }
+    }
+}
