@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using TalnoTor.Karte;
+using TalnoTor.Rksv;
 using Xunit;
 
 // Kassenstand.Ordner folgt TALNOTOR_DATEN – Tests, die ihn umstellen, laufen nacheinander.
@@ -68,6 +70,31 @@ namespace TalnoTor.Tests
             return Ausfuehren("openssl", "dgst", "-sha256", "-verify", Path.Combine(ordner, "pub"), "-signature", Path.Combine(ordner, "sig"), Path.Combine(ordner, "daten")) == 0;
         }
 
+        // Wie Einrichten: koppeln, abgleichen, Karte melden, Startbeleg erstellen und hochladen.
+        public static Belegkette KasseEinrichten(SelvotoServer server, out Kartensignierer karte, out ServerApi api)
+        {
+            Hilfe.NeuerDatenordner();
+            Hilfe.NeueKarte();
+            string cert;
+            using (var k = Signaturkarte.Oeffnen(null)) cert = Convert.ToBase64String(k.Zertifikat());
+            var r = ServerApi.Koppeln(server.Adresse, SelvotoServer.Token, "Test-PC");
+            var data = (Dictionary<string, object>)r["data"];
+            var stand = new Kassenstand { Server = server.Adresse, Geheimnis = (string)r["secret"], KassenId = (string)data["register_id"],
+                AesSchluessel = (string)data["aes_key"], Geraetename = "Test-PC" };
+            stand.Speichern();
+            Assert.Null(new Belegkette(stand).Abgleichen(data));
+            api = new ServerApi(stand.Server, stand.Geheimnis);
+            stand.ZertSerie = (string)api.ZertifikatMelden(cert, false)["cert_serial"];
+            stand.Zertifikat = cert;
+            stand.Speichern();
+            karte = new Kartensignierer(stand.ZertSerie);
+            Assert.Null(karte.PinSetzen("123456"));
+            var kette = new Belegkette(stand);
+            kette.Erstellen("start", null, null, karte, DateTime.Now);
+            Assert.Equal(1, kette.Hochladen(api));
+            return kette;
+        }
+
         // Ein STA-Thread mit Nachrichtenschleife, wie ihn das Programm für seine Fenster hat.
         private static readonly Control Bote = UiThreadStarten();
 
@@ -90,6 +117,8 @@ namespace TalnoTor.Tests
 
         public static T AufUi<T>(Func<T> f) { return (T)Bote.Invoke(f); }
         public static void AufUi(Action a) { Bote.Invoke(a); }
+        // Ohne zu warten: was dort einen Dialog öffnet, kehrt erst zurück, wenn er beantwortet ist.
+        public static void Nebenbei(Action a) { Bote.BeginInvoke(a); }
 
         // Wartet bis zu zehn Sekunden, bis die Bedingung gilt.
         public static bool Warten(Func<bool> bedingung)

@@ -14,31 +14,6 @@ namespace TalnoTor.Tests
 {
     public class ServerTests
     {
-        // Wie Einrichten: koppeln, abgleichen, Karte melden, Startbeleg erstellen und hochladen.
-        static Belegkette Einrichten(SelvotoServer server, out Kartensignierer karte, out ServerApi api)
-        {
-            Hilfe.NeuerDatenordner();
-            Hilfe.NeueKarte();
-            string cert;
-            using (var k = Signaturkarte.Oeffnen(null)) cert = Convert.ToBase64String(k.Zertifikat());
-            var r = ServerApi.Koppeln(server.Adresse, SelvotoServer.Token, "Test-PC");
-            var data = (Dictionary<string, object>)r["data"];
-            var stand = new Kassenstand { Server = server.Adresse, Geheimnis = (string)r["secret"], KassenId = (string)data["register_id"],
-                AesSchluessel = (string)data["aes_key"], Geraetename = "Test-PC" };
-            stand.Speichern();
-            Assert.Null(new Belegkette(stand).Abgleichen(data));
-            api = new ServerApi(stand.Server, stand.Geheimnis);
-            stand.ZertSerie = (string)api.ZertifikatMelden(cert, false)["cert_serial"];
-            stand.Zertifikat = cert;
-            stand.Speichern();
-            karte = new Kartensignierer(stand.ZertSerie);
-            Assert.Null(karte.PinSetzen("123456"));
-            var kette = new Belegkette(stand);
-            kette.Erstellen("start", null, null, karte, DateTime.Now);
-            Assert.Equal(1, kette.Hochladen(api));
-            return kette;
-        }
-
         static void AuftragAnlegen(SelvotoServer server, string json)
         {
             using (var http = new HttpClient())
@@ -54,7 +29,7 @@ namespace TalnoTor.Tests
             using (var server = new SelvotoServer())
             {
                 Kartensignierer karte; ServerApi api;
-                var kette = Einrichten(server, out karte, out api);
+                var kette = Hilfe.KasseEinrichten(server, out karte, out api);
                 var st = api.Stand();
                 Assert.Equal(1, Convert.ToInt64(st["last_sequence"]));
                 Assert.Equal("active", st["status"]);
@@ -74,7 +49,7 @@ namespace TalnoTor.Tests
             using (var server = new SelvotoServer())
             {
                 Kartensignierer karte; ServerApi api;
-                var kette = Einrichten(server, out karte, out api);
+                var kette = Hilfe.KasseEinrichten(server, out karte, out api);
                 kette.Erstellen("normal", new long[] { 1000, 0, 0, 0, 0 }, null, karte, DateTime.Now);
                 AuftragAnlegen(server, "{\"type\":\"normal\",\"amounts\":{\"normal\":470,\"reduced1\":230}}");
                 using (var dienst = new Signaturdienst(kette, karte))
@@ -95,7 +70,7 @@ namespace TalnoTor.Tests
             using (var server = new SelvotoServer())
             {
                 Kartensignierer karte; ServerApi api;
-                var kette = Einrichten(server, out karte, out api);
+                var kette = Hilfe.KasseEinrichten(server, out karte, out api);
                 kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, karte, DateTime.Now, "{\"id\":5,\"total_cents\":100}");
                 kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, karte, DateTime.Now, "{\"id\":5,\"total_cents\":100}");
                 Assert.Equal(2, kette.Hochladen(api));
@@ -113,7 +88,7 @@ namespace TalnoTor.Tests
             using (var server = new SelvotoServer())
             {
                 Kartensignierer karte; ServerApi api;
-                var kette = Einrichten(server, out karte, out api);
+                var kette = Hilfe.KasseEinrichten(server, out karte, out api);
                 string alteSerie = kette.Stand.ZertSerie;
                 Hilfe.NeueKarte();
                 string cert;
