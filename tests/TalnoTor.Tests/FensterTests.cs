@@ -161,8 +161,9 @@ namespace TalnoTor.Tests
                 string serie;
                 using (var k = Signaturkarte.Oeffnen(null)) serie = k.Seriennummer();
                 var finanzOnline = fenster.Dialog("Registrierkasse in FinanzOnline melden");
-                Assert.Contains(serie, Hilfe.AufUi(() => string.Join(" ", finanzOnline.Controls.OfType<TextBox>().Select(t => t.Text))));
-                Assert.Contains(stand.KassenId, Hilfe.AufUi(() => string.Join(" ", finanzOnline.Controls.OfType<TextBox>().Select(t => t.Text))));
+                string werte = Hilfe.AufUi(() => string.Join(" ", finanzOnline.Controls.OfType<TextBox>().Select(t => t.Text)));
+                Assert.Contains(serie, werte);
+                Assert.Contains(stand.KassenId, werte);
                 Assert.Equal(serie, stand.ZertSerie);
                 Assert.Equal(1, Nummer(new ServerApi(stand.Server, stand.Geheimnis)));
             }
