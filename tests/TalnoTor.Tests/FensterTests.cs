@@ -179,9 +179,23 @@ namespace TalnoTor.Tests
                 fenster.Eintippen(bestaetigen, fenster.Kette.Stand.KassenId);
                 fenster.Klicken(bestaetigen, "Schlussbeleg erstellen");
                 fenster.Antworten("Der Schlussbeleg (Nr. 2) wurde erstellt.", "OK");
-                fenster.Dialog("Datenerfassungsprotokoll (DEP) exportieren");
+                var export = fenster.Dialog("Datenerfassungsprotokoll (DEP) exportieren");
                 Assert.Equal("closed", fenster.Api.Stand()["status"]);
                 Assert.True(Kassenstand.Laden().Geschlossen);
+
+                // Danach eine neue Registrierkasse mit derselben Karte; die alte kommt ins Archiv.
+                fenster.Klicken(export, "Abbrechen");
+                fenster.Menue("Signaturkarte einrichten");
+                fenster.Antworten("Eine NEUE Registrierkasse mit dieser Signaturkarte einrichten?", "Yes");
+                fenster.Antworten("Diesen PC als Windows-Kasse", "Yes");
+                fenster.PinEingeben();
+                fenster.Antworten("Jetzt den Startbeleg erstellen?", "Yes");
+                fenster.Antworten("Der Startbeleg wurde erstellt.", "OK");
+                var neu = Kassenstand.Laden();
+                string alt = fenster.Kette.Stand.KassenId;
+                Assert.NotEqual(alt, neu.KassenId);
+                Assert.Equal(1, Nummer(new ServerApi(neu.Server, neu.Geheimnis)));
+                Assert.Single(Directory.GetDirectories(Path.Combine(Kassenstand.Ordner, "Archiv"), alt + "-*"));
             }
         }
 
