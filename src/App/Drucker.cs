@@ -70,12 +70,13 @@ namespace TalnoTor.App
                 EventHandler<CoreWebView2NavigationCompletedEventArgs> nachher = (x, a) => fertig.TrySetResult(a.IsSuccess);
                 unsichtbar.CoreWebView2.NavigationCompleted += nachher;
                 unsichtbar.CoreWebView2.NavigateToString(html);
-                // Waits at most 10000 ms for the page to load. It prints even if loading failed or
-                // timed out, because the success result is never read.
-                await Task.WhenAny(fertig.Task, Task.Delay(10000));
+                // Waits at most 10000 ms for the page to load. If loading failed or timed out,
+                // nothing is printed and the error is reported.
+                bool geladen = await Task.WhenAny(fertig.Task, Task.Delay(10000)) == fertig.Task && fertig.Task.Result;
                 // The handler is removed after every job so handlers from earlier receipts do not
                 // pile up on the shared view.
                 unsichtbar.CoreWebView2.NavigationCompleted -= nachher;
+                if (!geladen) { Fehler("Drucken fehlgeschlagen: Der Bon konnte nicht geladen werden."); return; }
 
                 var fehler = await Ausgeben(unsichtbar.CoreWebView2);
                 if (fehler != null) Fehler(fehler);

@@ -214,6 +214,9 @@ namespace TalnoTor.App
                 ZipFile.ExtractToDirectory(Bereit, tmp);
                 if (!File.Exists(Path.Combine(tmp, "TalnoTor.exe")))
                     throw new InvalidDataException("Paket ohne TalnoTor.exe");
+                // Until every file is in place the probe stands at 2, so if a move fails partway the
+                // next start restores the replaced files from their .alt copies.
+                File.WriteAllText(Probe, "2");
 
                 foreach (string quelle in Directory.GetFiles(tmp))
                 {
@@ -270,7 +273,7 @@ namespace TalnoTor.App
 
         public static void NeuStarten()
         {
-            Process.Start(Path.Combine(Ordner, "TalnoTor.exe"));
+            Process.Start(Path.Combine(Ordner, "TalnoTor.exe"), "--neustart");
         }
 
         // Sucht im Hintergrund nach einem neuen Paket und lädt es. Gibt die neue Version zurück.

@@ -85,15 +85,18 @@ namespace TalnoTor.Karte {
             // Jede Karte gehört fest zu ihrer registrierten Seriennummer. Steckt
             // eine andere im Leser, wird das hier erklärt.
             var k = Signaturkarte.Oeffnen(null);
-            if (erwarteteSerie != null
-                && !string.Equals(k.Seriennummer(), erwarteteSerie, StringComparison.OrdinalIgnoreCase)) {
-                // Seriennummer parses the cached certificate, so this second call does not talk to
-                // the card again.
-                var gesteckt = k.Seriennummer();
-                k.Dispose();
-                throw new KartenFehler("Im Leser steckt eine andere Signaturkarte (" + gesteckt
-                    + ") als die gemeldete (" + erwarteteSerie + "). Neue Karte? ☰ Registrierkasse → Signaturkarte tauschen");
-            }
+            // If reading the serial fails, the opened card is released before the error is passed on.
+            try {
+                if (erwarteteSerie != null
+                    && !string.Equals(k.Seriennummer(), erwarteteSerie, StringComparison.OrdinalIgnoreCase)) {
+                    // Seriennummer parses the cached certificate, so this second call does not talk to
+                    // the card again.
+                    var gesteckt = k.Seriennummer();
+                    k.Dispose();
+                    throw new KartenFehler("Im Leser steckt eine andere Signaturkarte (" + gesteckt
+                        + ") als die gemeldete (" + erwarteteSerie + "). Neue Karte? ☰ Registrierkasse → Signaturkarte tauschen");
+                }
+            } catch { k.Dispose(); throw; }
             // Stored only after the serial matches, so a foreign card is never kept open.
             return karte = k;
         }

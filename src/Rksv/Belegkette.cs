@@ -67,15 +67,16 @@ namespace TalnoTor.Rksv
                     // The month arithmetic compares whole months across years, for example
                     // 2023*12+12 against 2024*12+1 for a December receipt followed by one in
                     // January.
-                    if (art != "month" && art != "year"
-                        && letzte.Year * 12 + letzte.Month < jetzt.Year * 12 + jetzt.Month
+                    if (letzte.Year * 12 + letzte.Month < jetzt.Year * 12 + jetzt.Month
                         && stand.Monatsbeleg != letzterMonat)
                     {
                         // The missed receipt is labelled with the last receipt's month and becomes
                         // a year receipt only if that month was December, yet it is signed with
-                        // the current time.
+                        // the current time. If the year has changed since another month, the year
+                        // receipt for December of that year follows it.
                         bool jahr = letzte.Month == 12;
                         Anlegen(jahr ? "year" : "month", new long[5], null, karte, jetzt, false, null, letzterMonat);
+                        if (!jahr && letzte.Year < jetzt.Year) { jahr = true; Anlegen("year", new long[5], null, karte, jetzt, false, null, letzte.Year + "-12"); }
                         if (jahr) Hinweis("Der Jahresbeleg " + letzte.Year + " wurde erstellt. Bitte ausdrucken, mit der BMF Belegcheck-App prüfen und 7 Jahre aufbewahren.");
                     }
 

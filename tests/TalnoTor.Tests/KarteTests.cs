@@ -124,6 +124,14 @@ namespace TalnoTor.Tests
             var offen = kette.Stand.Offen;
             Assert.Equal(new[] { "month", "normal" }, offen.Skip(offen.Count - 2).Select(b => b.Art));
             Assert.Equal(verkauf.Nummer - 1, offen[offen.Count - 2].Nummer);
+            // Ohne Dezemberbeleg über den Jahreswechsel: Monatsbeleg November und Jahresbeleg 2027.
+            kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, karte, new DateTime(2027, 11, 10, 12, 0, 0));
+            kette.Erstellen("normal", new long[] { 100, 0, 0, 0, 0 }, null, karte, new DateTime(2028, 1, 5, 12, 0, 0));
+            Assert.Equal(new[] { "month", "year", "normal" }, offen.Skip(offen.Count - 3).Select(b => b.Art));
+            // Der versäumte Monatsbeleg Januar kommt auch vor dem Monatsbeleg des Timers.
+            Assert.Equal("month", kette.MonatsbelegFaellig(karte, new DateTime(2028, 2, 29, 23, 50, 0)).Art);
+            Assert.Equal(new[] { "normal", "month", "month" }, offen.Skip(offen.Count - 3).Select(b => b.Art));
+            Assert.Equal("2028-02", kette.Stand.Monatsbeleg);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -126,6 +127,37 @@ namespace TalnoTor.Tests
                 await Assert.ThrowsAsync<InvalidDataException>(() => Updater.Suchen(server.Adresse));
                 File.WriteAllText(info, "{\"version\":\"0.0.1\",\"sha256\":\"00\",\"signatur\":\"AAAA\",\"datei\":\"kasse.zip\"}");
                 Assert.Null(await Updater.Suchen(server.Adresse));
+            }
+
+            // Scheitert das Einsetzen mittendrin, stellt der nächste Start die ersetzten Dateien
+            // wieder her: Die Datei, die als letzte an die Reihe kommt, trifft auf einen Ordner.
+            string bin = AppDomain.CurrentDomain.BaseDirectory, paket = Path.Combine(downloads, "paket");
+            var namen = new[] { "a.txt", "b.txt", "c.txt" };
+            Directory.CreateDirectory(paket);
+            foreach (string name in namen)
+            {
+                File.WriteAllText(Path.Combine(bin, name), "alt");
+                File.WriteAllText(Path.Combine(paket, name), "neu");
+            }
+            File.Copy(Path.Combine(bin, "TalnoTor.exe"), Path.Combine(paket, "TalnoTor.exe"));
+            string gesperrt = Path.GetFileName(Directory.GetFiles(paket).Last(d => d.EndsWith(".txt")));
+            File.Delete(Path.Combine(bin, gesperrt));
+            Directory.CreateDirectory(Path.Combine(bin, gesperrt));
+            ZipFile.CreateFromDirectory(paket, Path.Combine(bin, "update-bereit.zip"));
+            try
+            {
+                Assert.False(Updater.BereitesInstallieren());
+                Assert.True(Updater.BeimStart());
+                foreach (string name in namen.Where(n => n != gesperrt))
+                    Assert.Equal("alt", File.ReadAllText(Path.Combine(bin, name)));
+            }
+            finally
+            {
+                Updater.BeimStart();
+                foreach (string name in namen.Where(n => n != gesperrt)) File.Delete(Path.Combine(bin, name));
+                Directory.Delete(Path.Combine(bin, gesperrt));
+                Directory.Delete(Path.Combine(bin, "update-neu"), true);
+                File.Delete(Path.Combine(bin, "update-gesperrt.txt"));
             }
         }
     }
