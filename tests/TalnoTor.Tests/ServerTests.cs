@@ -140,22 +140,22 @@ namespace TalnoTor.Tests
                 File.WriteAllText(Path.Combine(paket, name), "neu");
             }
             File.Copy(Path.Combine(bin, "TalnoTor.exe"), Path.Combine(paket, "TalnoTor.exe"));
-            string gesperrt = Path.GetFileName(Directory.GetFiles(paket).Last(d => d.EndsWith(".txt")));
-            File.Delete(Path.Combine(bin, gesperrt));
-            Directory.CreateDirectory(Path.Combine(bin, gesperrt));
+            string belegt = Path.GetFileName(Directory.GetFiles(paket).Last(d => d.EndsWith(".txt")));
+            File.Delete(Path.Combine(bin, belegt));
+            Directory.CreateDirectory(Path.Combine(bin, belegt));
             ZipFile.CreateFromDirectory(paket, Path.Combine(bin, "update-bereit.zip"));
             try
             {
                 Assert.False(Updater.BereitesInstallieren());
                 Assert.True(Updater.BeimStart());
-                foreach (string name in namen.Where(n => n != gesperrt))
+                foreach (string name in namen.Where(n => n != belegt))
                     Assert.Equal("alt", File.ReadAllText(Path.Combine(bin, name)));
             }
             finally
             {
                 Updater.BeimStart();
-                foreach (string name in namen.Where(n => n != gesperrt)) File.Delete(Path.Combine(bin, name));
-                Directory.Delete(Path.Combine(bin, gesperrt));
+                foreach (string name in namen.Where(n => n != belegt)) File.Delete(Path.Combine(bin, name));
+                Directory.Delete(Path.Combine(bin, belegt));
                 Directory.Delete(Path.Combine(bin, "update-neu"), true);
                 File.Delete(Path.Combine(bin, "update-gesperrt.txt"));
             }
