@@ -85,14 +85,14 @@ namespace TalnoTor.Karte {
             // Jede Karte gehört fest zu ihrer registrierten Seriennummer. Steckt
             // eine andere im Leser, wird das hier erklärt.
             var k = Signaturkarte.Oeffnen(null);
-            // If reading the serial fails, the opened card is released before the error is passed on.
+            // A foreign card or a serial that cannot be read releases the opened card before the
+            // error is passed on.
             try {
                 if (erwarteteSerie != null
                     && !string.Equals(k.Seriennummer(), erwarteteSerie, StringComparison.OrdinalIgnoreCase)) {
                     // Seriennummer parses the cached certificate, so this second call does not talk to
                     // the card again.
                     var gesteckt = k.Seriennummer();
-                    k.Dispose();
                     throw new KartenFehler("Im Leser steckt eine andere Signaturkarte (" + gesteckt
                         + ") als die gemeldete (" + erwarteteSerie + "). Neue Karte? ☰ Registrierkasse → Signaturkarte tauschen");
                 }
