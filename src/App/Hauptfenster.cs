@@ -867,8 +867,7 @@ namespace TalnoTor.App
                     if (MessageBox.Show(this, "Signaturkarte gefunden (Zertifikat " + serie + ").\n\nDiesen PC als Windows-Kasse mit Signaturkarte für Ihren Betrieb einrichten?",
                         Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
-                    var result = await Task.Run(() => TalnoTor.Rksv.ServerApi.Koppeln(einstellungen.Server, token, einstellungen.Geraetename));
-                    var r = (Dictionary<string, object>)result;
+                    var r = await Task.Run(() => ServerApi.Koppeln(einstellungen.Server, token, einstellungen.Geraetename));
                     var data = (Dictionary<string, object>)r["data"];
                     stand = new Kassenstand
                     {

@@ -155,11 +155,7 @@ namespace TalnoTor.App
         // Version ohne Revision.
         public static string Version
         {
-            get
-            {
-                var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                return v.ToString(3);
-            }
+            get { return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3); }
         }
 
         public static string BereitVersion { get; private set; }

@@ -46,10 +46,9 @@ namespace TalnoTor.Rksv
         /// <summary>Das Gerät mit dem Kopplungs-Token beim Server anmelden.</summary>
         public static Dictionary<string, object> Koppeln(string server, string token, string geraet)
         {
-            ServerApi a = new ServerApi(server, null);
             // There is no secret yet at pairing time, so the pairing token is sent as a Bearer
             // token instead.
-            return a.Senden(HttpMethod.Post, "rksv/pair", new Dictionary<string, object> { { "device_name", geraet } }, token, 20);
+            return new ServerApi(server, null).Senden(HttpMethod.Post, "rksv/pair", new Dictionary<string, object> { { "device_name", geraet } }, token, 20);
         }
 
         /// <summary>Stand der Registrierkasse beim Server holen.</summary>
