@@ -401,7 +401,7 @@ namespace TalnoTor.App
                 antwort["qr"] = RksvCodec.QrCode(beleg.Jws);
                 // A failure receipt is recognised by its QR text. It ends in the Base64 form of
                 // "Sicherheitseinrichtung ausgefallen" in place of a signature.
-                antwort["failed"] = RksvCodec.QrCode(beleg.Jws).EndsWith(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Sicherheitseinrichtung ausgefallen")));
+                antwort["failed"] = RksvCodec.QrCode(beleg.Jws).EndsWith(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(RksvCodec.Ausgefallen)));
             }
             catch (Exception e)
             {

@@ -110,7 +110,7 @@ namespace TalnoTor.Rksv
                 string monat = jetzt.ToString("yyyy-MM", CultureInfo.InvariantCulture);
                 // Adding one day moves into the next month only on the last day, so for 31 January
                 // the result is February and the check is true.
-                bool letzterTag = (jetzt.AddDays(1)).Month != jetzt.Month;
+                bool letzterTag = jetzt.AddDays(1).Month != jetzt.Month;
                 // The check opens at 23:50 and lasts to midnight, so a timer has to call this
                 // method within those ten minutes.
                 if (!stand.Gestartet || stand.Geschlossen || !letzterTag || jetzt.Hour < 23 || jetzt.Minute < 50 || stand.Monatsbeleg == monat)
@@ -166,8 +166,8 @@ namespace TalnoTor.Rksv
 
             // Umsatzzähler: Trainings- und Stornobelege tragen ihr Kennwort,
             // alle anderen den verschlüsselten Zählerstand.
-            string schluesselzahl = art == "training" ? "VFJB" /* BMF-Codewort "TRAINING" */
-                : art == "cancellation" ? "U1RP" /* "STORNO" */ : RksvCodec.ZaehlerVerschluesseln(neuerStand, stand.KassenId, belegnummer, stand.Schluessel());
+            string schluesselzahl = art == "training" ? RksvCodec.ZaehlerTraining
+                : art == "cancellation" ? RksvCodec.ZaehlerStorno : RksvCodec.ZaehlerVerschluesseln(neuerStand, stand.KassenId, belegnummer, stand.Schluessel());
 
             // Each payload chains to the previous JWS, and the first receipt chains to the till
             // ID.

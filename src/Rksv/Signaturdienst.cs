@@ -101,7 +101,7 @@ namespace TalnoTor.Rksv
             // Missing amounts, or amounts that are not an object, give five zeros; a missing
             // single field stays 0.
             if (am == null) return r;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < RksvCodec.Felder.Length; i++)
             {
                 object o;
                 if (am.TryGetValue(RksvCodec.Felder[i], out o) && o != null) r[i] = Convert.ToInt64(o);
