@@ -197,11 +197,11 @@ namespace TalnoTor.App
             // Maintenance runs on a pool thread, first after 5 seconds and then every 30 seconds.
             wartung = new System.Threading.Timer(s => Wartung(), null, 5000, 30000);
 
-            var offlineProbe = new System.Windows.Forms.Timer { Interval = 90000 };
+            var updateProbe = new System.Windows.Forms.Timer { Interval = 90000 };
             // Confirms the installed update only after it has run for 90 seconds. The timer
             // disposes itself, so it fires once.
-            offlineProbe.Tick += (s, e) => { offlineProbe.Dispose(); Updater.Bestaetigen(); };
-            offlineProbe.Start();
+            updateProbe.Tick += (s, e) => { updateProbe.Dispose(); Updater.Bestaetigen(); };
+            updateProbe.Start();
             Anzeigen();
         }
 

@@ -164,10 +164,10 @@ namespace TalnoTor.Karte {
             var k = new Signaturkarte();
             try {
                 Pruefe(SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out k.kontext), "Smartcard-Dienst nicht verfügbar");
-                var leser2 = Leserliste(k.kontext);
-                if (leser2.Count == 0) throw new KartenFehler("Kein Kartenleser angeschlossen.");
+                var alleLeser = Leserliste(k.kontext);
+                if (alleLeser.Count == 0) throw new KartenFehler("Kein Kartenleser angeschlossen.");
                 string fehlgrund = null;
-                foreach (var n in leser2) {
+                foreach (var n in alleLeser) {
                     // A given reader name must match exactly. All other readers are skipped.
                     if (leser != null && n != leser) continue;
                     IntPtr h; int prot;

@@ -22,8 +22,8 @@ namespace TalnoTor.Oberflaeche
             Font = new Font("Segoe UI", 10F);
             ClientSize = new Size(380, 190);
 
-            Label lbl = new Label { Text = hinweis, Location = new Point(16, 14), Size = new Size(348, 62) };
-            Label lbl2 = new Label { Text = "PIN der Signaturkarte:", Location = new Point(16, 82), AutoSize = true };
+            Label hinweisLabel = new Label { Text = hinweis, Location = new Point(16, 14), Size = new Size(348, 62) };
+            Label pinLabel = new Label { Text = "PIN der Signaturkarte:", Location = new Point(16, 82), AutoSize = true };
             // Length and the key filter limit typed input to at most six digits; the exact 4 or 6
             // is checked on OK.
             feld = new TextBox { Location = new Point(16, 106), Width = 160, UseSystemPasswordChar = true, MaxLength = 6, Font = new Font("Segoe UI", 14F) };
@@ -41,7 +41,7 @@ namespace TalnoTor.Oberflaeche
                     DialogResult = DialogResult.None;
                 }
             };
-            Controls.AddRange(new Control[] { lbl, lbl2, feld, ok, abbrechen });
+            Controls.AddRange(new Control[] { hinweisLabel, pinLabel, feld, ok, abbrechen });
             AcceptButton = ok; CancelButton = abbrechen;
             // Activate brings the window forward even when the owner is not in front, so the
             // keystrokes land in the PIN field.
