@@ -32,8 +32,8 @@ namespace TalnoTor.Rksv
             // The client never times out by itself; each request gets its own limit through the
             // CancellationTokenSource in Senden.
             http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-                http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoTor/" + typeof(ServerApi).Assembly.GetName().Version);
+            http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoTor/" + typeof(ServerApi).Assembly.GetName().Version);
         }
 
         private readonly string basis, geheimnis;
@@ -90,43 +90,43 @@ namespace TalnoTor.Rksv
                 if (b.Auftrag != null) d["order"] = json.DeserializeObject(b.Auftrag);
                 liste.Add(d);
             }
-                        return Senden(HttpMethod.Post, "rksv/receipts", new Dictionary<string, object> { { "receipts", liste } }, null, 20);
+            return Senden(HttpMethod.Post, "rksv/receipts", new Dictionary<string, object> { { "receipts", liste } }, null, 20);
         }
 
         private static Dictionary<string, object> Daten(Dictionary<string, object> r) { return (Dictionary<string, object>)r["data"]; }
 
         private Dictionary<string, object> Senden(HttpMethod methode, string pfad, object body, string token, int sekunden = 20)
+        {
+            using (HttpRequestMessage req = new HttpRequestMessage(methode, basis + pfad))
+            using (CancellationTokenSource to = new CancellationTokenSource(TimeSpan.FromSeconds(sekunden)))
             {
-                using (HttpRequestMessage req = new HttpRequestMessage(methode, basis + pfad))
-                using (CancellationTokenSource to = new CancellationTokenSource(TimeSpan.FromSeconds(sekunden)))
+                if (geheimnis != null) req.Headers.Add("X-Rksv-Secret", geheimnis);
+                if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                if (body != null) req.Content = new StringContent(json.Serialize(body), System.Text.Encoding.UTF8, "application/json");
+                HttpResponseMessage resp;
+                // This blocks the calling thread until the response arrives, so it should not
+                // be called from the UI thread.
+                try { resp = http.SendAsync(req, to.Token).GetAwaiter().GetResult(); }
+                catch (OperationCanceledException) { throw new HttpRequestException("Zeitüberschreitung bei der Verbindung zu Selvoto."); }
+                using (resp)
                 {
-                    if (geheimnis != null) req.Headers.Add("X-Rksv-Secret", geheimnis);
-                    if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    if (body != null) req.Content = new StringContent(json.Serialize(body), System.Text.Encoding.UTF8, "application/json");
-                    HttpResponseMessage resp;
-                    // This blocks the calling thread until the response arrives, so it should not
-                    // be called from the UI thread.
-                    try { resp = http.SendAsync(req, to.Token).GetAwaiter().GetResult(); }
-                    catch (OperationCanceledException) { throw new HttpRequestException("Zeitüberschreitung bei der Verbindung zu Selvoto."); }
-                    using (resp)
-                    {
-                        string text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                        Dictionary<string, object> daten = null;
-                        // A body that is not JSON leaves daten null instead of throwing.
-                        try { daten = json.Deserialize<Dictionary<string, object>>(text); } catch { }
-                        int status = (int)resp.StatusCode;
-                        // A 2xx response without a JSON body is not accepted; it falls through to
-                        // ServerFehler.
-                        if (status >= 200 && status < 300 && daten != null) return daten;
-                        // 5xx and 429 are treated as transient. Callers count HttpRequestException
-                        // as offline and retry, whereas ServerFehler is treated as a real
-                        // rejection.
-                        if (status >= 500 || status == 429)
-                            throw new HttpRequestException("Server antwortet mit " + status + ".");
-                        throw new ServerFehler(status, Meldung(daten) ?? ("Server antwortet mit " + status + "."), daten);
-                    }
+                    string text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                    Dictionary<string, object> daten = null;
+                    // A body that is not JSON leaves daten null instead of throwing.
+                    try { daten = json.Deserialize<Dictionary<string, object>>(text); } catch { }
+                    int status = (int)resp.StatusCode;
+                    // A 2xx response without a JSON body is not accepted; it falls through to
+                    // ServerFehler.
+                    if (status >= 200 && status < 300 && daten != null) return daten;
+                    // 5xx and 429 are treated as transient. Callers count HttpRequestException
+                    // as offline and retry, whereas ServerFehler is treated as a real
+                    // rejection.
+                    if (status >= 500 || status == 429)
+                        throw new HttpRequestException("Server antwortet mit " + status + ".");
+                    throw new ServerFehler(status, Meldung(daten) ?? ("Server antwortet mit " + status + "."), daten);
                 }
             }
+        }
 
         private static string Meldung(Dictionary<string, object> daten)
         {
