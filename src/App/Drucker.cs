@@ -84,7 +84,7 @@ namespace TalnoTor.App
             catch (Exception e) { Fehler("Drucken fehlgeschlagen: " + e.Message); }
         }
 
-        // Gibt das Papier an den Träger ab. null, wenn es geklappt hat.
+        // Gibt den Bon auf dem Drucker aus. null, wenn es geklappt hat.
         private async Task<string> Ausgeben(CoreWebView2 cw)
         {
             var s = einstellungen();

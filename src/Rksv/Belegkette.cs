@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace TalnoTor.Rksv
 {
-    // Die Belegkette: erstellt Nullbelege und Stornobelege, hängt sie an den Stand,
+    // Die Belegkette: erstellt die Belege, hängt sie an den Stand,
     // schreibt sie auf die Festplatte und reicht sie zum Server durch.
     // Der Stand wird nur hinter einer Sperre verändert.
     public class Belegkette
@@ -189,7 +189,7 @@ namespace TalnoTor.Rksv
                 // Start and closing receipts are never stored as outage receipts.
                 if (art == "start" || art == "close")
                     throw new InvalidOperationException("Der " + (art == "start" ? "Start" : "Schluss") + "beleg muss mit der Signaturkarte signiert werden: " + ausfall.Message, ausfall);
-                // Sonst: Ausfallbeleg (dica.pdf 10.7) – neue verketteter Beleg mit der Hilfszeichenfolge,
+                // Sonst: Ausfallbeleg (dica.pdf 10.7) – ein neuer, verketteter Beleg mit der Hilfszeichenfolge,
                 // der Beleg ist trotzdem gültig und kann übergeben, gedruckt oder hochgeladen werden.
                 jws = RksvCodec.JwsAusgefallen(payload);
                 ausgefallen = true;

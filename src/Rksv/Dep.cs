@@ -6,7 +6,7 @@ using System.Text;
 
 namespace TalnoTor.Rksv
 {
-    // Das Digitale Einzelaufzeichnungsprotokoll (dica.pdf 11): alle Belege einer Signaturerstellungseinheit
+    // Das Datenerfassungsprotokoll (DEP, dica.pdf 11): alle Belege einer Signaturerstellungseinheit
     // in der Reihenfolge der Signaturerstellung.
     public static class Dep
     {

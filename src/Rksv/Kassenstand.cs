@@ -60,7 +60,7 @@ namespace TalnoTor.Rksv
             }
         }
         private static string Datei { get { return Path.Combine(Ordner, "kasse.dat"); } }
-        // Das Digitale Einzelaufzeichnungsprotokoll (dica.pdf 11): jeder Beleg in Signaturreihenfolge
+        // Das Datenerfassungsprotokoll (DEP, dica.pdf 11): jeder Beleg in Signaturreihenfolge
         public static string DepDatei { get { return Path.Combine(Ordner, "dep.txt"); } }
 
         // Stand laden; fehlt die Datei, beginnt ein leerer Stand.
